@@ -9,16 +9,24 @@ using ILVSLib.Datastores;
 
 namespace exnServerHost
 {
-    public abstract class exnServerApplicationManagementHostServices
+    // what the three base classes share
+    public abstract class exnServerHostServices
     {
         protected DatastoreSpec dsSpec;
         protected Datastore m_Datastore;
 
-        public exnServerApplicationManagementHostServices(DatastoreSpec dsSpec) { this.dsSpec = dsSpec; }
+        public exnServerHostServices(DatastoreSpec dsSpec) { this.dsSpec = dsSpec; }
 
         protected string ConStr { get { return dsSpec.ConnectionString; } }
         public abstract Datastore Datastore { get; }
-        protected virtual string DBScript
+        protected abstract string DBScript { get; }
+    }
+
+    public abstract class exnServerApplicationManagementHostServices : exnServerHostServices
+    {
+        public exnServerApplicationManagementHostServices(DatastoreSpec dsSpec) : base(dsSpec) { }
+
+        protected override string DBScript
         {
             get { return "Create Table alcAMUsers (UserGID uniqueidentifier Primary Key, UserCode nvarchar(50));"; }
         }
@@ -44,16 +52,11 @@ namespace exnServerHost
         }
     }
 
-    public abstract class exnServerLibHostServices
+    public abstract class exnServerLibHostServices : exnServerHostServices
     {
-        protected DatastoreSpec dsSpec;
-        protected Datastore m_Datastore;
+        public exnServerLibHostServices(DatastoreSpec dsSpec) : base(dsSpec) { }
 
-        public exnServerLibHostServices(DatastoreSpec dsSpec) { this.dsSpec = dsSpec; }
-
-        protected string ConStr { get { return dsSpec.ConnectionString; } }
-        public abstract Datastore Datastore { get; }
-        protected virtual string DBScript
+        protected override string DBScript
         {
             get { return "Create Table alcLIBMeasurements (LIBMSRMNTType int Primary Key, LIBMSRMNTDescr nvarchar(100), LIBMSRMNTUnit nvarchar(10));"; }
         }
@@ -65,19 +68,16 @@ namespace exnServerHost
         }
     }
 
-    public abstract class exnServerProjectsHostServices
+    public abstract class exnServerProjectsHostServices : exnServerHostServices
     {
-        protected DatastoreSpec dsSpec;
-        protected Datastore m_Datastore;
         protected int m_MsrmntNoBase = 1000;
         string m_ProjGID;
 
-        public exnServerProjectsHostServices(DatastoreSpec dsSpec) { this.dsSpec = dsSpec; }
+        public exnServerProjectsHostServices(DatastoreSpec dsSpec) : base(dsSpec) { }
 
-        protected string ConStr { get { return dsSpec.ConnectionString; } }
         protected abstract ApplicationMode AppMode { get; }
 
-        public Datastore Datastore
+        public override Datastore Datastore
         {
             get
             {
@@ -90,7 +90,7 @@ namespace exnServerHost
             }
         }
 
-        protected virtual string DBScript
+        protected override string DBScript
         {
             get
             {
