@@ -40,15 +40,14 @@ namespace exnServerHost
             {
                 return;
             }
-            string sql = string.Format("Select UserGID From alcAMUsers Where UserCode = '{0}'", userCode.Replace("'", "''"));
-            DataTable dt = Datastore.CreateAndLoadDatatable("alcAMUsers", sql);
+            string code = userCode.Replace("'", "''");
+            DataTable dt = Datastore.CreateAndLoadDatatable("alcAMUsers", string.Format("Select UserGID From alcAMUsers Where UserCode = '{0}'", code));
+            string userGID = dt.Rows.Count > 0 ? dt.Rows[0]["UserGID"].ToString() : Guid.NewGuid().ToString();
             if (dt.Rows.Count == 0)
             {
-                Datastore.ExecMultipleScripts(string.Format("Insert Into alcAMUsers (UserGID, UserCode) Values ('{0}', '{1}')",
-                    Guid.NewGuid(), userCode.Replace("'", "''")), null);
-                dt = Datastore.CreateAndLoadDatatable("alcAMUsers", sql);
+                Datastore.ExecMultipleScripts(string.Format("Insert Into alcAMUsers (UserGID, UserCode) Values ('{0}', '{1}')", userGID, code), null);
             }
-            ilLIB.AppFlags.UserGID = dt.Rows[0]["UserGID"].ToString();
+            ilLIB.AppFlags.UserGID = userGID;
         }
     }
 
