@@ -212,18 +212,18 @@ namespace cyvaTec
         {
             string cmd;
             DataTable retDT;
-            string constCodeFilter1 = "";
-            string constCodeFilter2 = "";
+            string costCodeFilter = "";
+            string wpGIDFilter = "";
 
 
             string costCode = ilLIB.ReadToken("CostCode", dsSpec.ServiceSpecificFlags, ";");
             if (!string.IsNullOrEmpty(costCode))
             {
                 string costCodeParent = ilStandardLIB.StrUpToToken(ref costCode, ".");
-                constCodeFilter1 = String.Format(
+                costCodeFilter = String.Format(
                     "Select prjvCostCode From alcPMWPsInterfaceToPrjv Where (prjvCostCode = '{0}') Or (prjvCostCode Like '{0}.%')", SqlText(costCodeParent));
 
-                constCodeFilter2 = String.Format(
+                wpGIDFilter = String.Format(
                 "Select WPGID From alcPMWPsInterfaceToPrjv Where (prjvCostCode = '{0}') Or (prjvCostCode Like '{0}.%')", SqlText(costCodeParent));
             }
 
@@ -241,7 +241,7 @@ namespace cyvaTec
                     "Inner Join alcPMMeasurements On (alcPMMeasurements.MSRMNTGID = alcPMMeasurementWPs.MSRMNTGID) and (alcPMMeasurementWPs.ProjGID = alcPMMeasurements.MSRMNTProjGID) " +
                     string.Format("Where (alcPMMeasurements.MSRMNTGID = '{0}') ", SqlText(prms)) +
                     string.Format(" and (alcPMMeasurementWPs.ProjGID = '{0}')", ProjGID) +
-                    (constCodeFilter2 == "" ? "" : String.Format(" and (alcPMMeasurementWPs.WPGID In ({0})) ", constCodeFilter2));
+                    (wpGIDFilter == "" ? "" : String.Format(" and (alcPMMeasurementWPs.WPGID In ({0})) ", wpGIDFilter));
 
             }
             else
@@ -254,7 +254,7 @@ namespace cyvaTec
                 "cast(cast(0 as binary) as uniqueidentifier), cast(cast(0 as binary) as uniqueidentifier), cast(cast(0 as binary) as uniqueidentifier), cast(cast(0 as binary) as uniqueidentifier), 0, 0, 0, '' " +
                 "From BudgetRecords " +
                 string.Format("Inner Join  alcPMWPsInterfaceToPrjv On (BudgetRecords.CostCode = alcPMWPsInterfaceToPrjv.prjvCostCode) and (BudgetRecords.BudgetCode = '{0}') and (alcPMWPsInterfaceToPrjv.prjvBudgetCode = '{0}') ", SqlText(BudgetCode)) +
-                (constCodeFilter1 == "" ? "" : String.Format("Where (CostCode In ({0})) ", constCodeFilter1)) +
+                (costCodeFilter == "" ? "" : String.Format("Where (CostCode In ({0})) ", costCodeFilter)) +
                 "UNION ALL " +
                 "Select NEWID(), " +
                 "cast(MSRMNTDescr as nvarchar(500)), alcPMMeasurements.MSRMNTUnit, cast('' as nvarchar(50)), null, alcPMMeasurementWPs.WPGID, '00MM',0, Value, " +
@@ -263,7 +263,7 @@ namespace cyvaTec
                     string.Format("Inner Join alcPMMeasurements On (alcPMMeasurements.MSRMNTGID = alcPMMeasurementWPs.MSRMNTGID) and (alcPMMeasurements.MSRMNTProjGID = '{0}') ", ProjGID) +
                     string.Format("Where (alcPMMeasurements.MSRMNTOwnerGID = '{0}') ", MSRMNTOwnerGID) +
                     string.Format("and (alcPMMeasurementWPs.ProjGID = '{0}')", ProjGID) +
-                (constCodeFilter2 == "" ? "" : String.Format(" and (alcPMMeasurementWPs.WPGID In ({0})) ", constCodeFilter2)) +
+                (wpGIDFilter == "" ? "" : String.Format(" and (alcPMMeasurementWPs.WPGID In ({0})) ", wpGIDFilter)) +
                 ") select * from WBSMeasurementsTree";
 
             }
