@@ -101,16 +101,16 @@ namespace cyvaTec
                 SetProjGID(new Guid(dt.Rows[0]["ProjGID"].ToString()));
             }
 
-            ilWaitMessageFrm okToGo = new ilWaitMessageFrm();
+            ilWaitMessageFrm waitMessage = new ilWaitMessageFrm();
 
             try
             {
-                okToGo.ShowWait("", "");
+                waitMessage.ShowWait("", "");
                 UpdateWPsTable(operationId);
             }
             finally
             {
-                okToGo.CloseWait();
+                waitMessage.CloseWait();
             }
 
             return new Guid(ProjGID);
