@@ -133,9 +133,9 @@ namespace cyvaTec
 
             DataRow[] budgetRows = budgetDT.Select("", "CostCode Asc");
 
-            int n = 20;
-            Guid[] levelsGuids = new Guid[n];
-            int[] levelsObjPos = new int[n];
+            int maxLevels = 20;
+            Guid[] levelsGuids = new Guid[maxLevels];
+            int[] levelsObjPos = new int[maxLevels];
             int newRows = 0;
 
             foreach (DataRow budgetRow in budgetRows)
@@ -148,9 +148,9 @@ namespace cyvaTec
                     continue;
                 }
 
-                int l = levelNo - 2;
+                int level = levelNo - 2;
 
-                for (int i = l + 1; i < n; i++)
+                for (int i = level + 1; i < maxLevels; i++)
                 {
                     levelsGuids[i] = Guid.Empty;
                     levelsObjPos[i] = 0;
@@ -158,28 +158,28 @@ namespace cyvaTec
 
                 DataRow[] wpsRows = wpsDT.Select(String.Format("prjvCostCode = '{0}'", SqlText(costCode)));
 
-                levelsObjPos[l]++;
+                levelsObjPos[level]++;
 
                 if (wpsRows.Length == 0)
                 {
-                    levelsGuids[l] = Guid.NewGuid();
+                    levelsGuids[level] = Guid.NewGuid();
                     newRows++;
 
                     DataRow newRow = wpsDT.NewRow();
-                    newRow["WPGID"] = levelsGuids[l];
+                    newRow["WPGID"] = levelsGuids[level];
                     newRow["prjvBudgetCode"] = budgetCode;
                     newRow["prjvCostCode"] = costCode;
 
-                    if (l == 0)
+                    if (level == 0)
                     {
                         newRow["ObjParentGID"] = ProjGID;
                     }
                     else
                     {
-                        newRow["ObjParentGID"] = levelsGuids[l - 1];
+                        newRow["ObjParentGID"] = levelsGuids[level - 1];
                     }
 
-                    newRow["ObjPos"] = levelsObjPos[l];
+                    newRow["ObjPos"] = levelsObjPos[level];
 
                     DataRow[] childRows = budgetDT.Select(String.Format("CostCode Like '{0}.%'", SqlText(costCode)));
 
@@ -196,7 +196,7 @@ namespace cyvaTec
                 }
                 else
                 {
-                    levelsGuids[l] = new Guid(wpsRows[0]["WPGID"].ToString());
+                    levelsGuids[level] = new Guid(wpsRows[0]["WPGID"].ToString());
                 }
             }
 
